@@ -25,9 +25,9 @@ namespace hKeys
             while (count > 0)
             {
                 count = 0;
-                // The batch size is random, from 0 to 66539 rows. A zero-row batch leaves count at
-                // 0 and ends the outer loop, the same as running out of rows.
-                var d2 = GetDataTable("select top "+rnd.Next(66540)+" * from tmp_missingents where id>@lastid order by id",
+                // The batch size is random, from 1 to 66539 rows, so only running out of rows
+                // leaves count at 0 and ends the outer loop.
+                var d2 = GetDataTable("select top "+rnd.Next(1, 66540)+" * from tmp_missingents where id>@lastid order by id",
                     new SqlParameter("@lastid", lastid));
                 foreach (DataRow dr2 in d2.Rows)
                 {
