@@ -12,6 +12,11 @@ namespace hKeys
 
         static void Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "missing")
+            {
+                Main_missing(args);
+                return;
+            }
             string states = "AL|AK|AS|AZ|AR|CA|CO|CT|DE|DC|FM|FL|GA|GU|HI|ID|IL|IN|IA|KS|KY|LA|ME|MH|MD|MA|MI|MN|MS|MO|MT|NE|NV|NH|NJ|NM|NY|NC|ND|MP|OH|OK|OR|PW|PA|PR|RI|SC|SD|TN|TX|UT|VT|VI|VA|WA|WV|WI|WY";
             string[] sss = null;
             int ind=0;

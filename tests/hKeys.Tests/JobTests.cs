@@ -39,6 +39,23 @@ namespace hKeys.Tests
             Assert.Equal("7", Query(database, "select id from tmp_missing_low_prices"));
         }
 
+        [Fact]
+        public void Job2StoresTheHashOfStateMlsAndZip()
+        {
+            string database = Path.GetTempFileName();
+            string output = Run(database,
+                "insert into entities (state, url, hkey, besturlid) values (3, 'u', 0, 11), (3, 'u', 0, 12), (3, 'u', 0, 13);\n" +
+                "insert into jobs (id, listingstatus, forentityid, State) values (11, 'x', 1, 1), (12, 'x', 2, 1), (13, 'x', 3, 1);\n" +
+                "insert into AttributeTypes (ID, Name) values (1, 'mls_id'), (2, 'state'), (3, 'address');\n" +
+                "insert into JobsAttributesValues (JobID, AttributeTypeID, Value) values (11, 1, 'AB-12'), (11, 2, 'CA'), (11, 3, '123 Main St Apt 4'), " +
+                "(12, 1, 'CD-3'), (12, 2, 'NY'), (12, 3, 'Main St'), (13, 1, 'EF-4'), (13, 2, 'TX');\n",
+                "missing");
+
+            // 6625938130021660086 is the hash of "CA_AB12_123", worked out apart from the program.
+            Assert.Contains("hKey: 1 CA AB12 123 Main St Apt 4   6625938130021660086[0]\n!! : 2 NY CD-3 Main St\n!! : 2 TX EF-4 \n", output);
+            Assert.Equal("6625938130021660086;0;0", Query(database, "select hkey from entities order by id"));
+        }
+
         private static string Run(string database, string data, string arguments)
         {
             string root = AppContext.BaseDirectory;
