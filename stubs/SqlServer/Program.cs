@@ -127,17 +127,20 @@ namespace SqlServer
                     return Execute(Encoding.Unicode.GetString(r.ReadBytes(message.Length)), new List<SqliteParameter>());
                 // RPC to sp_executesql: @stmt, @params, then the values, each an nvarchar.
                 r.ReadBytes(6);
-                var values = new List<string>();
-                var names = new List<string>();
-                while (r.BaseStream.Position < message.Length)
+                string sql = null;
+                var parameters = new List<SqliteParameter>();
+                for (int i = 0; r.BaseStream.Position < message.Length; i++)
                 {
-                    names.Add(Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2)));
+                    string name = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
                     r.ReadBytes(9);
                     int length = r.ReadUInt16();
-                    values.Add(length == 0xFFFF ? null : Encoding.Unicode.GetString(r.ReadBytes(length)));
+                    string value = length == 0xFFFF ? null : Encoding.Unicode.GetString(r.ReadBytes(length));
+                    if (i == 0)
+                        sql = value;
+                    else if (i > 1)
+                        parameters.Add(new SqliteParameter(name, (object)value ?? DBNull.Value));
                 }
-                return Execute(values[0], Enumerable.Range(2, values.Count - 2)
-                    .Select(i => new SqliteParameter(names[i], (object)values[i] ?? DBNull.Value)).ToList());
+                return Execute(sql, parameters);
             }
             return reply.ToArray();
         }
