@@ -8,7 +8,7 @@ namespace hKeys
 {
     class Program
     {
-        private static string connectionString = "Data Source=.\\Prod1;Initial Catalog=GCrawlerProduction;user=sa;password=<password>";
+        private static string connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["GCrawlerProduction"].ConnectionString;
 
         static void Main(string[] args)
         {

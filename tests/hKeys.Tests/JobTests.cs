@@ -40,6 +40,25 @@ namespace hKeys.Tests
         }
 
         [Fact]
+        public void Job1TakesItsConnectionFromTheSetting()
+        {
+            string config = Path.Combine(AppContext.BaseDirectory, "hKeys.dll.config");
+            string setting = File.ReadAllText(config);
+            string database = Path.GetTempFileName();
+            try
+            {
+                // Nothing listens on port 1, so a program that reads its setting reaches no database.
+                File.WriteAllText(config, setting.Replace(@"Data Source=.\Prod1", "Data Source=tcp:127.0.0.1,1;Connect Timeout=1"));
+                Run(database, Job1Data, "");
+            }
+            finally
+            {
+                File.WriteAllText(config, setting);
+            }
+            Assert.Equal("", Query(database, "select id from entities"));
+        }
+
+        [Fact]
         public void Job2StoresTheHashOfStateMlsAndZip()
         {
             string database = Path.GetTempFileName();
