@@ -177,7 +177,7 @@ namespace hKeys
             {
                 //Unicode Encode Covering all characterset
                 byte[] byteContents = System.Text.Encoding.Unicode.GetBytes(strText);
-                System.Security.Cryptography.SHA256 hash =
+                using System.Security.Cryptography.SHA256 hash =
                 new System.Security.Cryptography.SHA256CryptoServiceProvider();
                 byte[] hashText = hash.ComputeHash(byteContents);
 
