@@ -137,13 +137,13 @@ namespace hKeys
                                         mls_id = mls_id.Replace("-", "");
                                         // For example, state "CA", mls "AB12" and zip "123" hash
                                         // the text "CA_AB12_123".
-                                        string full_htash =
+                                        string full_hash =
                                         GetHashCodeInt64(state + "_" + mls_id + "_" + zip).ToString();
-                                        ExecuteSQL("update entities set hkey='" + full_htash + "' where id=@id",
+                                        ExecuteSQL("update entities set hkey='" + full_hash + "' where id=@id",
                                             new SqlParameter("@id", lastid));
 
                                         Console.WriteLine("hKey: " + ind + " " + state + " " + mls_id + " " + address +
-                                                          "   " + full_htash + "[" + ig + "]");
+                                                          "   " + full_hash + "[" + ig + "]");
                                     }
 
                                     else
