@@ -18,9 +18,9 @@ namespace hKeys
                 return;
             }
             string states = "AL|AK|AS|AZ|AR|CA|CO|CT|DE|DC|FM|FL|GA|GU|HI|ID|IL|IN|IA|KS|KY|LA|ME|MH|MD|MA|MI|MN|MS|MO|MT|NE|NV|NH|NJ|NM|NY|NC|ND|MP|OH|OK|OR|PW|PA|PR|RI|SC|SD|TN|TX|UT|VT|VI|VA|WA|WV|WI|WY";
-            string[] sss = null;
+            string[] stateCodes = null;
             int ind=0;
-            sss = states.Split('|');
+            stateCodes = states.Split('|');
             
             // Keyset paging works on ids strictly greater than lastid, so it must start below
             // every real id.
